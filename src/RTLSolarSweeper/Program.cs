@@ -180,7 +180,7 @@ namespace SolarSweeper
 
             Console.WriteLine(sGains);
 
-            string initFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\SolarSweeper.ini";
+            string initFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "SolarSweeper.ini");
 
             bool fileExist = File.Exists(initFile);
 
@@ -268,7 +268,9 @@ namespace SolarSweeper
 
                 Console.WriteLine("Post-FFT gain applied to spectra (500 default):");
 
-                int.TryParse(Console.ReadLine(), out dcGain);
+                int newDcGain;
+                if (int.TryParse(Console.ReadLine(), out newDcGain))
+                    dcGain = newDcGain;
 
                 #region Scan Parameters
                 
@@ -448,8 +450,16 @@ namespace SolarSweeper
                         
                         configMsg = buffer.ToArray();
 
-                        stream.Write(configMsg, 0, configMsg.Length);                        
+                        try
+                        {
+                            stream.Write(configMsg, 0, configMsg.Length);
+                        }
+                        catch (IOException)//The client has left, a failed write marks it as not connected.
+                        {
+                        }
                     }
+
+                    client.Close();
                 }
             }
             catch (SocketException e)
