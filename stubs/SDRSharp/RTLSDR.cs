@@ -47,8 +47,7 @@ namespace SDRSharp.RTLSDR
 
         public static int rtlsdr_get_tuner_gains(IntPtr dev, int[] gains)
         {
-            if (gains != null)
-                Array.Copy(tunerGains, gains, Math.Min(gains.Length, tunerGains.Length));
+            tunerGains.CopyTo(gains, 0);
             return tunerGains.Length;
         }
 
