@@ -119,8 +119,8 @@ namespace SolarSweeper
 
                 for (int sample = 0; sample < samples.Length; sample++)
                 {
-                    samples[sample].Imag = (((float)buffer[sample * 2]) - 127f) * 0.01f;
-                    samples[sample].Real = (((float)buffer[(sample * 2) + 1]) - 127f) * 0.01f;
+                    samples[sample].Imag = (((float)buffer[(sample * 2) + 1]) - 127f) * 0.01f;
+                    samples[sample].Real = (((float)buffer[sample * 2]) - 127f) * 0.01f;
                 }
 
                 fixed (Complex* ptr = &samples[0])
@@ -161,7 +161,11 @@ namespace SolarSweeper
             Console.WriteLine("Thanks also goes to Sam Example, Lee Sample, Kim Placeholder and Pat Demo");
             Console.WriteLine();
 
-            NativeMethods.rtlsdr_open(out dev, 0);
+            if (NativeMethods.rtlsdr_open(out dev, 0) != 0)
+            {
+                Console.WriteLine("Could not open the RTL-SDR device: none attached or it is busy.");
+                return;
+            }
 
             Console.WriteLine("Device Detected: "+ NativeMethods.rtlsdr_get_device_name(0) + "   Tuner Type: "+ NativeMethods.rtlsdr_get_tuner_type(dev));
 

@@ -30,8 +30,8 @@ namespace SolarSweeper.Tests
             File.Delete(iqFile);
         }
 
-        // One hop's 1024 bytes: a complex tone of 5 cycles in 32 samples, I first. The program takes the first byte
-        // as Imag, so it sees the tone at -5 bins: rearranged index 16 - 5 = 11, bin 7 of those kept from 32.
+        // One hop's 1024 bytes: a complex tone of 5 cycles in 32 samples, I first: 5 bins above the hop's centre,
+        // rearranged index 16 + 5 = 21, bin 17 of those kept from 32.
         static byte[] ToneHop(int amplitude)
         {
             byte[] hop = new byte[1024];
@@ -101,8 +101,8 @@ namespace SolarSweeper.Tests
 
             // 10 hops of 1.536 MHz from 20.5 MHz; 24 bins a hop.
             ushort[] sweep = ReadSweep("F 28180000|S 15360000|O 0|C 240|", 240);
-            // Hop 3's bin 7 is value 3 * 24 + 7, sent in reverse order: 0.01 * 100 * 32 * 500 is clamped to 4095.
-            Assert.Equal(239 - (3 * 24 + 7), Array.IndexOf(sweep, sweep.Max()));
+            // Hop 3's bin 17 (26.196 MHz) is value 3 * 24 + 17, sent in reverse order: 0.01 * 100 * 32 * 500 is clamped to 4095.
+            Assert.Equal(239 - (3 * 24 + 17), Array.IndexOf(sweep, sweep.Max()));
             Assert.Equal(4095, sweep.Max());
 
             // The first client has closed; the next one is served too.
@@ -121,10 +121,10 @@ namespace SolarSweeper.Tests
             Assert.DoesNotContain("Select a gain value", Output);
             // 20 hops of 1.536 MHz from 50 MHz; 24 bins a hop.
             ushort[] sweep = ReadSweep("F 65360000|S 30720000|O 0|C 480|", 480);
-            // Each hop's bin 7 holds the tone's power, about (0.2 * 32)^2 / 75 * 500 = 273; the spike, left in,
+            // Each hop's bin 17 holds the tone's power, about (0.2 * 32)^2 / 75 * 500 = 273; the spike, left in,
             // would add 1.8^2 / 75 * 500 = 22 to every bin.
             for (int i = 0; i < 480; i++)
-                Assert.InRange(sweep[i], (479 - i) % 24 == 7 ? 200 : 0, (479 - i) % 24 == 7 ? 350 : 5);
+                Assert.InRange(sweep[i], (479 - i) % 24 == 17 ? 200 : 0, (479 - i) % 24 == 17 ? 350 : 5);
         }
     }
 }
