@@ -66,12 +66,12 @@ namespace SolarSweeper
             
             for (int n = 0; n < length; n++)
             {
-                avgTotalI += Math.Abs(data[n].Imag);
-                avgTotalQ += Math.Abs(data[n].Real);
+                avgTotalQ += Math.Abs(data[n].Imag);
+                avgTotalI += Math.Abs(data[n].Real);
             }
             
-            float localDCoffsetI = avgTotalQ / length;//We check the local DC offset over the whole array (not hoops scanRange).
-            float localDCoffsetQ = avgTotalI / length;
+            float localDCoffsetI = avgTotalI / length;//We check the local DC offset over the whole array (not hoops scanRange).
+            float localDCoffsetQ = avgTotalQ / length;
 
             localDCoffsetQ *= 2f;
             localDCoffsetI *= 2f;
