@@ -323,12 +323,12 @@ namespace SolarSweeper
                     outVolt = false;
 
                 Console.WriteLine("Scan Resolution, low (0) for 240 channels; high (1) for 480 channels:");
-                bool lowRes = false;
+                bool highRes = false;
                 sfAns = Console.ReadLine();
                 if (sfAns.ToUpper().StartsWith("1"))
                 {
                     channelFFT *= 2;
-                    lowRes = true;
+                    highRes = true;
                 }
 
                 #endregion Scan Parameters
@@ -360,7 +360,7 @@ namespace SolarSweeper
                     fileStr2Write.Add((outVolt)?"1":"0");
 
                     fileStr2Write.Add("#Channels Number (0 for 240; 1 for 480)");
-                    fileStr2Write.Add((lowRes)?"1":"0");
+                    fileStr2Write.Add((highRes)?"1":"0");
 
                     fileStr2Write.Add("#Post FFT applied gain (eg: 500)");
                     fileStr2Write.Add(dcGain.ToString());
