@@ -119,8 +119,8 @@ namespace SolarSweeper
 
                 for (int sample = 0; sample < samples.Length; sample++)
                 {
-                    samples[sample].Imag = (((float)buffer[(sample * 2) + 1]) - 127f) * 0.01f;
-                    samples[sample].Real = (((float)buffer[sample * 2]) - 127f) * 0.01f;
+                    samples[sample].Imag = (buffer[(sample * 2) + 1] - 127f) * 0.01f;
+                    samples[sample].Real = (buffer[sample * 2] - 127f) * 0.01f;
                 }
 
                 fixed (Complex* ptr = &samples[0])
