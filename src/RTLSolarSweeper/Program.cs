@@ -25,7 +25,7 @@ namespace SolarSweeper
         static float edgeCutOff = 0.125f; //Elimina los bordes que presentan problemas, entre 6% (16 ffts) y 12.5% (32 ffts)
         static int hoops = 10;// Cantidad de saltos que completan el scanRange, originalmente eran 10. (Con 5 tambien se ve bien)
 
-        static uint usedChannelBandwidth = (uint)((2.048e6f) - (2.048e6f * edgeCutOff * 2));
+        static uint usedChannelBandwidth = (uint)(sampleRate - (sampleRate * edgeCutOff * 2));
         static uint finalBandWidth = usedChannelBandwidth * (uint)hoops;
 
         static int fftCutOff = (int)(channelFFT * edgeCutOff);
