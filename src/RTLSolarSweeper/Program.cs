@@ -196,9 +196,7 @@ namespace SolarSweeper
                 Console.WriteLine("Configuration File found, setting parammeters...");
                 Console.WriteLine();
 
-                float tempVal = float.Parse(str[3])*10;
-
-                gain = (int)tempVal;
+                gain = (int)(float.Parse(str[3])*10);
 
                 Console.WriteLine("RTL Dongle gain set to: " + str[3]);
 
